@@ -111,8 +111,8 @@ namespace WelteRel
                 upstreamClient.SendTimeout = 7500;
                 var upstreamStream = upstreamClient.GetStream();
                 SocksProbe.Authorize(upstreamStream, upstream.User, password);
-                Write(upstreamStream, new byte[] { 5, command, 0 });
-                Write(upstreamStream, destination);
+                // One write, since some proxies read the whole request in a single receive.
+                Write(upstreamStream, new byte[] { 5, command, 0 }.Concat(destination).ToArray());
                 var response = Read(upstreamStream, 4);
                 var bound = ReadAddress(upstreamStream, response[3]);
                 // An intercepted client already got its reply, so the upstream reply is not passed
@@ -177,7 +177,7 @@ namespace WelteRel
         /// Returns the address in wire form, type byte through port, so it can be written back
         /// unchanged. IPv4 takes 4+2 more bytes, IPv6 16+2, and a domain takes length+2.
         /// </summary>
-        static byte[] ReadAddress(NetworkStream stream, byte kind)
+        internal static byte[] ReadAddress(NetworkStream stream, byte kind)
         {
             if (kind == 1 || kind == 4)
             {
@@ -299,7 +299,7 @@ namespace WelteRel
             return (data[index] << 8) | data[index + 1];
         }
 
-        static byte[] Read(NetworkStream stream, int count)
+        internal static byte[] Read(NetworkStream stream, int count)
         {
             var bytes = new byte[count];
             var offset = 0;
@@ -313,7 +313,7 @@ namespace WelteRel
             return bytes;
         }
 
-        static void Write(NetworkStream stream, byte[] data)
+        internal static void Write(NetworkStream stream, byte[] data)
         {
             stream.Write(data, 0, data.Length);
         }

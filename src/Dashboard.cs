@@ -26,6 +26,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using static WelteRel.ProxySettings;
 
 namespace WelteRel
 {
@@ -410,23 +411,6 @@ namespace WelteRel
         }
 
         /// <summary>
-        /// The same rules for per-program settings. It changes profile.Port in place.
-        /// </summary>
-        internal static void ValidateSettings(ProxySettings profile, string password)
-        {
-            if (Uri.CheckHostName(profile.Host) != UriHostNameType.Dns && Uri.CheckHostName(profile.Host) != UriHostNameType.IPv4)
-                throw new InvalidOperationException("Введите доменное имя или IPv4 прокси без схемы и порта.");
-            int port;
-            if (!int.TryParse(profile.Port, out port) || port < 1 || port > 65535)
-                throw new InvalidOperationException("Введите порт от 1 до 65535.");
-            profile.Port = port.ToString(CultureInfo.InvariantCulture);
-            if (string.IsNullOrEmpty(profile.User) != string.IsNullOrEmpty(password))
-                throw new InvalidOperationException("Введите логин и пароль вместе или оставьте оба поля пустыми.");
-            if (Encoding.UTF8.GetByteCount(profile.User ?? "") > 255 || Encoding.UTF8.GetByteCount(password) > 255)
-                throw new InvalidOperationException("Логин и пароль SOCKS5 должны занимать до 255 байт каждый.");
-        }
-
-        /// <summary>
         /// disabledApps and appProxies must be filled before AddExecutable, because AddProgramEntry
         /// reads both to set each checkbox and route mark. Paths that are not absolute .exe paths
         /// are dropped. Any failure, including a secret made by another Windows user, turns saving
@@ -451,22 +435,6 @@ namespace WelteRel
                 foreach (string path in (profile.Applications ?? new string[0]).Where(IsExecutablePath)) AddExecutable(path);
             }
             catch (Exception) { canSave = false; Say("Не удалось прочитать сохранённый профиль. Изменения доступны в текущем окне.", true); }
-        }
-
-        /// <summary>
-        /// DPAPI with CurrentUser scope: only the same Windows user can decrypt. Empty maps to ""
-        /// both ways, so no password is stored as an empty Secret.
-        /// </summary>
-        internal static string Protect(string value)
-        {
-            if (string.IsNullOrEmpty(value)) return "";
-            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
-        }
-
-        internal static string Unprotect(string value)
-        {
-            if (string.IsNullOrEmpty(value)) return "";
-            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
         }
 
         /// <summary>

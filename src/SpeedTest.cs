@@ -134,7 +134,7 @@ namespace WelteRel
             return millisecondsToHeaders;
         }
 
-        static int ReadNumber(string[] headers, string name)
+        internal static int ReadNumber(string[] headers, string name)
         {
             var prefix = name + ":";
             foreach (var line in headers)
@@ -151,7 +151,7 @@ namespace WelteRel
         /// Reads byte by byte so no body byte is consumed; tail holds the last four bytes. The
         /// result starts with the status line and ends with two empty strings.
         /// </summary>
-        static string[] Headers(Stream stream, int next)
+        internal static string[] Headers(Stream stream, int next)
         {
             using (var received = new MemoryStream())
             {

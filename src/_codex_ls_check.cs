@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace WelteRel {
     public class ProxySettings {
@@ -7,6 +10,39 @@ namespace WelteRel {
         public string Port { get; set; }
         public string User { get; set; }
         public string Secret { get; set; }
+
+        /// <summary>
+        /// The same rules for per-program settings. It changes profile.Port in place.
+        /// </summary>
+        internal static void ValidateSettings(ProxySettings profile, string password)
+        {
+            if (Uri.CheckHostName(profile.Host) != UriHostNameType.Dns && Uri.CheckHostName(profile.Host) != UriHostNameType.IPv4)
+                throw new InvalidOperationException("Введите доменное имя или IPv4 прокси без схемы и порта.");
+            int port;
+            if (!int.TryParse(profile.Port, out port) || port < 1 || port > 65535)
+                throw new InvalidOperationException("Введите порт от 1 до 65535.");
+            profile.Port = port.ToString(CultureInfo.InvariantCulture);
+            if (string.IsNullOrEmpty(profile.User) != string.IsNullOrEmpty(password))
+                throw new InvalidOperationException("Введите логин и пароль вместе или оставьте оба поля пустыми.");
+            if (Encoding.UTF8.GetByteCount(profile.User ?? "") > 255 || Encoding.UTF8.GetByteCount(password) > 255)
+                throw new InvalidOperationException("Логин и пароль SOCKS5 должны занимать до 255 байт каждый.");
+        }
+
+        /// <summary>
+        /// DPAPI with CurrentUser scope: only the same Windows user can decrypt. Empty maps to ""
+        /// both ways, so no password is stored as an empty Secret.
+        /// </summary>
+        internal static string Protect(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return "";
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser));
+        }
+
+        internal static string Unprotect(string value)
+        {
+            if (string.IsNullOrEmpty(value)) return "";
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+        }
     }
 
     public sealed class Profile : ProxySettings {
