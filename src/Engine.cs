@@ -83,28 +83,27 @@ namespace WelteRel
         /// </summary>
         internal static string Configuration(Profile profile, string password)
         {
-            return Configuration(PlanRoutes(profile, password).Select(route => Entry(route, route.Settings.Host + ":" + route.Settings.Port, route.Settings.User, route.Password)));
+            return Configuration(PlanRoutes(profile, password));
         }
 
-        static string Configuration(IEnumerable<Dictionary<string, object>> proxies)
+        static string Configuration(IEnumerable<ProxyRoute> routes)
         {
+            var proxies = routes.Select(route =>
+            {
+                var entry = new Dictionary<string, object>
+                {
+                    { "appNames", route.Applications },
+                    { "socks5ProxyEndpoint", route.Settings.Host + ":" + route.Settings.Port },
+                };
+                if (!string.IsNullOrEmpty(route.Settings.User))
+                {
+                    entry["username"] = route.Settings.User;
+                    entry["password"] = route.Password;
+                }
+                entry["supportedProtocols"] = new[] { "TCP", "UDP" };
+                return entry;
+            });
             return Json.Serialize(new Dictionary<string, object> { { "logLevel", "Error" }, { "proxies", proxies.ToArray() } });
-        }
-
-        static Dictionary<string, object> Entry(ProxyRoute route, string endpoint, string user, string password)
-        {
-            var entry = new Dictionary<string, object>
-            {
-                { "appNames", route.Applications },
-                { "socks5ProxyEndpoint", endpoint },
-            };
-            if (!string.IsNullOrEmpty(user))
-            {
-                entry["username"] = user;
-                entry["password"] = password;
-            }
-            entry["supportedProtocols"] = new[] { "TCP", "UDP" };
-            return entry;
         }
 
         /// <summary>
@@ -120,20 +119,22 @@ namespace WelteRel
             session = Path.Combine(root, "session-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(session);
             using (var archive = new ZipArchive(Assembly.GetExecutingAssembly().GetManifestResourceStream("Engine.zip"))) archive.ExtractToDirectory(session);
-            var proxies = new List<Dictionary<string, object>>();
+            var engineRoutes = new List<ProxyRoute>();
             foreach (var route in routes)
             {
                 if (!route.Codex)
                 {
-                    proxies.Add(Entry(route, route.Settings.Host + ":" + route.Settings.Port, route.Settings.User, route.Password));
+                    engineRoutes.Add(route);
                     continue;
                 }
+                // The engine logs in to the relay, and the relay to the upstream proxy.
                 var relay = new CodexRelay(route.Settings, route.Password);
                 relays.Add(relay);
-                proxies.Add(Entry(route, relay.Endpoint, CodexRelay.Login, relay.Secret));
+                var endpoint = relay.Endpoint.Split(':');
+                engineRoutes.Add(new ProxyRoute { Settings = new ProxySettings { Host = endpoint[0], Port = endpoint[1], User = CodexRelay.Login }, Password = relay.Secret, Applications = route.Applications, Codex = true });
             }
             var executable = Path.Combine(session, "ProxiFyre.exe");
-            File.WriteAllText(Path.Combine(session, "app-config.json"), Configuration(proxies));
+            File.WriteAllText(Path.Combine(session, "app-config.json"), Configuration(engineRoutes));
             rules = RoutingFirewall.AllowEngine(executable);
             process = Process.Start(new ProcessStartInfo(executable) { WorkingDirectory = session, UseShellExecute = false, CreateNoWindow = true });
         }

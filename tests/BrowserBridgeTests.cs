@@ -66,4 +66,15 @@ public class BrowserBridgeTests : IDisposable
         using (var client = new TcpClient("127.0.0.1", port))
             Assert.Equal("HTTP/1.1 403 Forbidden", Request(client, "CONNECT example.com:443 HTTP/1.1"));
     }
+
+    [Fact]
+    public void BridgeAnswersOtherRequestsAndUpstreamFailures()
+    {
+        Put(store.Key, "[\"localhost\"]");
+        using (var client = new TcpClient("127.0.0.1", port))
+            Assert.Equal("HTTP/1.1 404 Not Found", Request(client, "GET http://localhost/ HTTP/1.1"));
+        bridge.SetUpstream(new ProxySettings { Host = "127.0.0.1", Port = Loopback.FreePort().ToString(), User = "" }, "");
+        using (var client = new TcpClient("127.0.0.1", port))
+            Assert.Equal("HTTP/1.1 502 Bad Gateway", Request(client, "CONNECT localhost:" + Loopback.EchoPort.Value + " HTTP/1.1"));
+    }
 }
