@@ -10,6 +10,9 @@ using System.Threading.Tasks;
 using WelteRel;
 using Xunit;
 
+// Mono makes its DPAPI key on first use; two test classes making it at once get two keys.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Debian's microsocks as the upstream SOCKS5 proxy, one with a login and one without, and a
 /// loopback echo to reach through them. All run until the test process ends.
