@@ -32,7 +32,6 @@ namespace WelteRel
             key = store.Key;
             SetUpstream(upstream, password);
             listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Server.ExclusiveAddressUse = true;
             listener.Start();
             Task.Run(Accept);
         }
@@ -99,12 +98,8 @@ namespace WelteRel
                     catch (InvalidOperationException) { }
                     if (!head.Any(line => line.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase) && line.Substring(14).Trim() == "Bearer " + key))
                         Answer(stream, "401 Unauthorized");
-                    else if (domains == null) Answer(stream, "400 Bad Request");
-                    else
-                    {
-                        store.SetDomains(domains);
-                        Answer(stream, "204 No Content");
-                    }
+                    else if (domains == null || !store.SetDomains(domains)) Answer(stream, "400 Bad Request");
+                    else Answer(stream, "204 No Content");
                     return;
                 }
                 int port;

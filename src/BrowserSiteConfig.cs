@@ -60,17 +60,19 @@ namespace WelteRel
         }
 
         /// <summary>
-        /// Keeps DNS names only, trimmed, lower case and without repeats.
+        /// Keeps the list trimmed, lower case and without repeats, and only when every entry is a
+        /// DNS name, so the extension can tell the user what was not kept.
         /// </summary>
-        internal void SetDomains(IEnumerable<string> domains)
+        internal bool SetDomains(IEnumerable<string> domains)
         {
-            var names = domains.Where(name => name != null).Select(name => name.Trim().ToLowerInvariant())
-                .Where(name => Uri.CheckHostName(name) == UriHostNameType.Dns).Distinct().ToArray();
+            var names = domains.Select(name => (name ?? "").Trim().ToLowerInvariant()).Distinct().ToArray();
+            if (names.Any(name => Uri.CheckHostName(name) != UriHostNameType.Dns)) return false;
             lock (config)
             {
                 config.Domains = names;
                 Save();
             }
+            return true;
         }
 
         /// <summary>

@@ -45,13 +45,31 @@ public class BrowserBridgeTests : IDisposable
     [Fact]
     public void PairedExtensionReplacesTheSiteList()
     {
-        Assert.Equal("HTTP/1.1 204 No Content", Put(store.Key, "[\" LocalHost \", \"localhost\", \"127.0.0.1\", \"example.org\"]"));
+        Assert.Equal("HTTP/1.1 204 No Content", Put(store.Key, "[\" LocalHost \", \"localhost\", \"example.org\"]"));
         Assert.Equal(new[] { "localhost", "example.org" }, store.Domains);
 
+        Assert.Equal("HTTP/1.1 400 Bad Request", Put(store.Key, "[\"example.net\", \"127.0.0.1\", \"https://example.net/\"]"));
         Assert.Equal("HTTP/1.1 401 Unauthorized", Put("wrong", "[\"example.net\"]"));
         var reopened = new BrowserSiteStore(folder);
         Assert.Equal(store.Key, reopened.Key);
         Assert.Equal(new[] { "localhost", "example.org" }, reopened.Domains);
+    }
+
+    /// <summary>
+    /// The window's elevated copy opens the bridge again as soon as the window closes it, while
+    /// the connections the bridge closed itself still wait out TIME_WAIT on its port.
+    /// </summary>
+    [Fact]
+    public void BridgeReopensOnItsPortAtOnce()
+    {
+        Assert.Throws<SocketException>(() => new BrowserBridge(store, Loopback.Proxy, Loopback.Password, port));
+        using (var client = new TcpClient("127.0.0.1", port))
+        {
+            Assert.Equal("HTTP/1.1 404 Not Found", Request(client, "GET / HTTP/1.1"));
+            Assert.Equal(-1, client.GetStream().ReadByte());
+        }
+        bridge.Dispose();
+        new BrowserBridge(store, Loopback.Proxy, Loopback.Password, port).Dispose();
     }
 
     [Fact]

@@ -20,6 +20,7 @@ $("save").onclick = async () => {
     return say("Программа закрыта или сайты в браузере выключены.");
   }
   if (res.status === 401) return say("Неверный код. Скопируйте код в окне программы заново.");
+  if (res.status === 400) return say("Сайты пишутся именами, например example.com, без https://, пути и IP-адреса.");
   if (res.status !== 204) return say("Ошибка: " + res.status);
   await chrome.storage.local.set({ code, sites });
   if (sites.length) {
