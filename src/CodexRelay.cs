@@ -123,8 +123,8 @@ namespace WelteRel
                     // proxy's IP, so the client gets an address it can reach.
                     if (command == 3 && response[1] == 0 && bound[0] == 1 && bound.Skip(1).Take(4).All(delegate(byte b) { return b == 0; }))
                         Array.Copy(((IPEndPoint)upstreamClient.Client.RemoteEndPoint).Address.GetAddressBytes(), 0, bound, 1, 4);
-                    Write(stream, response.Take(3).ToArray());
-                    Write(stream, bound);
+                    // One write, since the engine reads the reply in a single receive.
+                    Write(stream, response.Take(3).Concat(bound).ToArray());
                 }
                 if (response[0] != 5 || response[1] != 0) return;
                 // The buffered TLS records are replayed so the server sees the handshake from its

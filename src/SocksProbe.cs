@@ -99,7 +99,13 @@ namespace WelteRel
                 tls.AuthenticateAsClient("chatgpt.com", null, SslProtocols.Tls12, true);
                 var request = Encoding.ASCII.GetBytes("GET /backend-api/me HTTP/1.1\r\nHost: chatgpt.com\r\nConnection: close\r\n\r\n");
                 tls.Write(request, 0, request.Length);
-                using (var reader = new StreamReader(tls, Encoding.ASCII)) return ParseStatus(reader.ReadLine());
+                using (var reader = new StreamReader(tls, Encoding.ASCII))
+                {
+                    // No status line is a failure, not an answer the window reports as "HTTP -1".
+                    var status = ParseStatus(reader.ReadLine());
+                    if (status < 0) throw new IOException("Codex не прислал HTTP-ответ через этот SOCKS5.");
+                    return status;
+                }
             }
         }
     }

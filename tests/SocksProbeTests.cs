@@ -85,6 +85,13 @@ public class SocksProbeTests
             using (var tunnel = SocksProbe.OpenTunnel(local, relay.Secret, "127.0.0.1", Loopback.EchoPort.Value))
                 Loopback.AssertEcho(tunnel.GetStream());
             Assert.Throws<IOException>(() => SocksProbe.OpenTunnel(local, "wrong", "127.0.0.1", Loopback.EchoPort.Value));
+            using (var engine = new TcpClient("127.0.0.1", int.Parse(local.Port)))
+            {
+                // The engine reads the reply to its CONNECT with a single receive.
+                SocksProbe.Authorize(engine.GetStream(), CodexRelay.Login, relay.Secret);
+                CodexRelay.Write(engine.GetStream(), new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte)(Loopback.EchoPort.Value >> 8), (byte)Loopback.EchoPort.Value });
+                Assert.Equal(10, engine.GetStream().Read(new byte[64], 0, 64));
+            }
         }
     }
 

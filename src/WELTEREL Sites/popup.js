@@ -1,5 +1,6 @@
 const $ = (id) => document.getElementById(id);
 const say = (t) => { $("status").textContent = t; };
+const ascii = (s) => { try { return /[^\x00-\x7f]/.test(s) && !/[\/:?#@\\]/.test(s) ? new URL("http://" + s).hostname : s; } catch { return s; } };
 
 chrome.storage.local.get(["code", "sites"]).then(({ code, sites }) => {
   $("code").value = code || "";
@@ -8,7 +9,8 @@ chrome.storage.local.get(["code", "sites"]).then(({ code, sites }) => {
 
 $("save").onclick = async () => {
   const code = $("code").value.trim();
-  const sites = $("sites").value.split("\n").map((s) => s.trim().toLowerCase()).filter(Boolean);
+  // Chrome gives the PAC script and the bridge a name such as пример.рф in its ASCII form.
+  const sites = $("sites").value.split("\n").map((s) => s.trim().toLowerCase()).filter(Boolean).map(ascii);
   let res;
   try {
     res = await fetch("http://127.0.0.1:49271/sites", {
