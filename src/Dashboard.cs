@@ -102,9 +102,9 @@ namespace WelteRel
         private Dashboard(bool preview)
         {
             window = (Window)XamlReader.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("Main.xaml"));
-            window.Icon = (ImageSource)BitmapFrame.Create(Assembly.GetExecutingAssembly().GetManifestResourceStream("LS.ico"));
+            window.Icon = BitmapFrame.Create(Assembly.GetExecutingAssembly().GetManifestResourceStream("LS.ico"));
             using (var mark = Assembly.GetExecutingAssembly().GetManifestResourceStream("LS-Shield.png"))
-                Control<Image>("BrandMark").Source = (ImageSource)BitmapFrame.Create(mark, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                Control<Image>("BrandMark").Source = BitmapFrame.Create(mark, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
             elevated = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             AppList.ItemsSource = apps;
             // One handler on the list catches Click as it bubbles up from the checkbox in each
@@ -120,10 +120,10 @@ namespace WelteRel
             {
                 HostInput.Text = "proxy.example.com";
                 apps.Add(new ProgramEntry(@"C:\Program Files\Mozilla Firefox\firefox.exe"));
-                ProgramEntry browser = new ProgramEntry(@"C:\Program Files\Telegram Desktop\Telegram.exe");
-                browser.SetRoute(true);
-                browser.SetIncluded(false);
-                apps.Add(browser);
+                ProgramEntry telegram = new ProgramEntry(@"C:\Program Files\Telegram Desktop\Telegram.exe");
+                telegram.SetRoute(true);
+                telegram.SetIncluded(false);
+                apps.Add(telegram);
             }
             // These handlers are async void. Each called method catches its own exceptions, so
             // none should reach the dispatcher.
@@ -904,9 +904,9 @@ namespace WelteRel
                     // Save, not SaveWithFeedback: if it fails the elevated copy would read old
                     // settings, so the relaunch is stopped.
                     Save();
-                    using (Process ignored = Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "--enable") { Verb = "runas", UseShellExecute = true }))
+                    using (Process elevatedCopy = Process.Start(new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, "--enable") { Verb = "runas", UseShellExecute = true }))
                     {
-                        if (ignored == null) throw new InvalidOperationException("Не удалось запустить окно с правами администратора.");
+                        if (elevatedCopy == null) throw new InvalidOperationException("Не удалось запустить окно с правами администратора.");
                     }
                     restarting = true;
                     window.Close();
@@ -963,7 +963,7 @@ namespace WelteRel
             Refresh();
             try
             {
-                int code = await Task.Run<int>(() => Engine.InstallDriver(DataDirectory));
+                int code = await Task.Run(() => Engine.InstallDriver(DataDirectory));
                 driverPresent = HasDriver();
                 if (code == 3010 || code == 1641) Say("Установка завершена. Перезагрузите Windows.");
                 else if (code == 1602) Say("Установка отменена.");
