@@ -181,8 +181,7 @@ namespace WelteRel
         {
             if (kind == 1 || kind == 4)
             {
-                var first = new[] { kind };
-                return first.Concat(Read(stream, kind == 1 ? 6 : 18)).ToArray();
+                return new[] { kind }.Concat(Read(stream, kind == 1 ? 6 : 18)).ToArray();
             }
             if (kind == 3)
             {
@@ -237,16 +236,16 @@ namespace WelteRel
                     {
                         // GetBuffer may be longer than Length; ServerName is bounded by
                         // clientHello instead.
-                        var ch = message.GetBuffer();
-                        if (ch[0] != 1) break;
+                        var handshake = message.GetBuffer();
+                        if (handshake[0] != 1) break;
                         // Handshake type 1 is ClientHello; its 24-bit length plus the 4-byte
                         // header is the total needed.
-                        var clientHello = 4 + (ch[1] << 16) + (ch[2] << 8) + ch[3];
+                        var clientHello = 4 + (handshake[1] << 16) + (handshake[2] << 8) + handshake[3];
                         if (clientHello > HandshakeLimit) break;
                         if (message.Length >= clientHello)
                         {
                             original = received.ToArray();
-                            return ServerName(ch, clientHello);
+                            return ServerName(handshake, clientHello);
                         }
                     }
                 }

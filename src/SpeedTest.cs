@@ -87,14 +87,14 @@ namespace WelteRel
             var path = "__down?bytes=" + count.ToString(CultureInfo.InvariantCulture);
             Request(stream, path, 0, count, buffer);
             // Started after the headers, so only the body transfer is timed.
-            var first = Stopwatch.StartNew();
+            var timer = Stopwatch.StartNew();
             while (count > 0)
             {
                 var read = stream.Read(buffer, 0, Math.Min(count, buffer.Length));
                 if (read == 0) throw new IOException("Сервер прервал загрузку тестовых данных.");
                 count -= read;
             }
-            return first.Elapsed.TotalSeconds;
+            return timer.Elapsed.TotalSeconds;
         }
 
         static double Upload(Stream stream, int count, double latency, byte[] buffer)
